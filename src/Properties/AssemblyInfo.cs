@@ -1,0 +1,9 @@
+using System.Reflection;
+using FileAccessNativeMessaging;
+
+[assembly: AssemblyTitle(CommonConstants.ProductFullName)]
+[assembly: AssemblyProduct(CommonConstants.ProductName)]
+[assembly: AssemblyCompany(CommonConstants.CompanyFullName)]
+[assembly: AssemblyCopyright(CommonConstants.ProductCopyright)]
+[assembly: AssemblyVersion(CommonConstants.ProductVersion)]
+[assembly: AssemblyFileVersion(CommonConstants.ProductVersion)]
