@@ -256,13 +256,11 @@ namespace FileAccessNativeMessaging
 			}
 		}
 
-		private static Application WindowApplication { get; set; }
-		private static Window MainWindow { get; set; }
-
 		private static void DoActivate(bool isActivate = true)
 		{
-			WindowApplication = new Application();
-			WindowApplication.Run(MainWindow = new ActivationWindow(isActivate));
+			var windowApplication = new Application();
+			var mainWindow = new ActivationWindow(isActivate);
+			windowApplication.Run(mainWindow);
 		}
 
 		/// <summary>
