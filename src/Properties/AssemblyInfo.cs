@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using FileAccessNativeMessaging;
 
 [assembly: AssemblyTitle(CommonConstants.ProductFullName)]
@@ -7,3 +8,4 @@ using FileAccessNativeMessaging;
 [assembly: AssemblyCopyright(CommonConstants.ProductCopyright)]
 [assembly: AssemblyVersion(CommonConstants.ProductVersion)]
 [assembly: AssemblyFileVersion(CommonConstants.ProductVersion)]
+[assembly: InternalsVisibleTo("FileAccessNativeMessaging.Tests")]
