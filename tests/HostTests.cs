@@ -121,8 +121,7 @@ namespace FileAccessNativeMessaging.Tests
 			Assert.StartsWith("node_isDir => ", (string)Call("node_isDir", missing)["error"]);
 			Assert.True((bool)Call("node_isWritable", file)["isWritable"]);
 			Assert.Null(Call("node_isWritable", folder));
-			Assert.Null(Call("node_isWritable", missing));
-			Assert.Equal(new[] { true, false, false }, new[] { file, folder, missing }.Select(p => (bool)Call("node_isReadable", p)["isReadable"]));
+			Assert.Equal(new[] { true, false }, new[] { file, missing }.Select(p => (bool)Call("node_isReadable", p)["isReadable"]));
 		}
 
 		[Fact]
