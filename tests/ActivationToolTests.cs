@@ -20,9 +20,10 @@ namespace FileAccessNativeMessaging.Tests
 			{
 				Dictionary<string, string> attributes;
 				Assert.Equal(IpsactiveError.SERVER_FAILURE_INVALID_CREDENTIALS, IpsactiveHelper.CallIpsactive("ABCDE12345ABCDE12345ABC", out attributes));
-				var log = Path.Combine(IpsactiveHelper.GetLicenseFolder(), "activation.log");
-				Assert.StartsWith(data, log);
-				Assert.False(File.Exists(Path.Combine(IpsactiveHelper.GetLicenseFolder(), IpsactiveHelper.LicenseFileName)));
+				var licDir = IpsactiveHelper.GetLicenseFolder();
+				var log = Path.Combine(licDir, "activation.log");
+				Assert.StartsWith(data, licDir);
+				Assert.False(File.Exists(Path.Combine(licDir, IpsactiveHelper.LicenseFileName)));
 				Assert.Equal(string.Empty, RegistrySettings.GetLicenseKey());
 
 				File.Delete(log);
