@@ -476,7 +476,14 @@ namespace FileAccessNativeMessaging
 
 		static private bool RemoveNode(String path)
 		{
-			var attributes = File.GetAttributes(path);
+			FileAttributes attributes;
+			try
+			{
+				attributes = File.GetAttributes(path);
+			} catch
+			{
+				return false;
+			}
 			// If the path is readonly ,do nothing.
 			if ( (attributes & FileAttributes.ReadOnly) == FileAttributes.ReadOnly)
 				return false;

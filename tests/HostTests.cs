@@ -192,6 +192,7 @@ namespace FileAccessNativeMessaging.Tests
 			File.SetAttributes(readOnly, FileAttributes.ReadOnly);
 			Assert.Equal("node_remove => Cannot remove " + readOnly, (string)Call("node_remove", readOnly)["error"]);
 			Assert.True(File.Exists(readOnly));
+			Assert.Equal("node_remove => Cannot remove " + made, (string)Call("node_remove", made)["error"]);
 		}
 
 		[Fact]
