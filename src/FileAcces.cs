@@ -276,7 +276,7 @@ namespace FileAccessNativeMessaging
 								byte[] data = Convert.FromBase64String(image);
 								File.WriteAllBytes(path, data);
 								SendMessage(result);
-							} catch(ArgumentException e)
+							} catch(Exception e)
 							{
 								SendErrorMessage(method, e.Message);
 							}

@@ -210,6 +210,7 @@ namespace FileAccessNativeMessaging.Tests
 			Assert.Equal(png, File.ReadAllBytes(Path.Combine(home, "shot.png")));
 			Assert.Equal("writeImageToFile => Unsupported encoding hex", (string)write("hex", "image/png")["error"]);
 			Assert.Equal("writeImageToFile => Unsupported MIME type image/gif", (string)write("base64", "image/gif")["error"]);
+			Assert.StartsWith("writeImageToFile => ", (string)Call(new { method = "writeImageToFile", node = new { _path = Path.Combine(home, "shot.png") }, imageData = new { image = "%", encoding = "base64", mimeType = "image/png" } })["error"]);
 		}
 	}
 }
