@@ -104,6 +104,11 @@ namespace FileAccessNativeMessaging
 									SendErrorMessage(method, e.Message);
 								}
 							}
+							else
+							{
+								result = new JObject(new JProperty("isWritable", writable));
+								SendMessage(result);
+							}
 							break;
 
 						case "node_isReadable":

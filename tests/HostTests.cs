@@ -120,7 +120,7 @@ namespace FileAccessNativeMessaging.Tests
 			Assert.Equal(new[] { false, true }, new[] { file, folder }.Select(p => (bool)Call("node_isDir", p)["isDir"]));
 			Assert.StartsWith("node_isDir => ", (string)Call("node_isDir", missing)["error"]);
 			Assert.True((bool)Call("node_isWritable", file)["isWritable"]);
-			Assert.Null(Call("node_isWritable", folder));
+			Assert.False((bool)Call("node_isWritable", folder)["isWritable"]);
 			Assert.Equal(new[] { true, false }, new[] { file, missing }.Select(p => (bool)Call("node_isReadable", p)["isReadable"]));
 		}
 
