@@ -221,7 +221,7 @@ namespace FileAccessNativeMessaging
 				if (args[0].ToLowerInvariant() == "-activate" || args[0].ToLowerInvariant() == "-deactivate")
 				{
 					// disable console
-					var ret = UnsafeNativeMethods.FreeConsole();
+					UnsafeNativeMethods.FreeConsole();
 
 					bool activate = (args[0].ToLowerInvariant() == "-activate");
 					DoActivate(activate);
@@ -231,8 +231,7 @@ namespace FileAccessNativeMessaging
 				string ext = String.Empty;
 				if (args[0].Contains("chrome-extension"))
 				{
-					var extension = args[0];
-					ext = extension.Split(':')[1].Trim('/');
+					ext = args[0].Split(':')[1].Trim('/');
 				}
 				else
 				{
