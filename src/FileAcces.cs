@@ -426,8 +426,7 @@ namespace FileAccessNativeMessaging
 				}
 
 			}
-			JArray array = JArray.FromObject(result);
-			return array;
+			return JArray.FromObject(result);
 		}
 
 		private static void WriteTextFile(String path, String data, bool append)
@@ -435,7 +434,7 @@ namespace FileAccessNativeMessaging
 			Directory.CreateDirectory(Path.GetDirectoryName(path));
 			using (var writer = new StreamWriter(path, append, Encoding.UTF8))
 			{
-				writer.Write(data.ToString());
+				writer.Write(data);
 			}
 		}
 
