@@ -199,18 +199,19 @@ namespace FileAccessNativeMessaging.Tests
 		public void ImagesLandAsPngAndOtherFormatsAreRefused()
 		{
 			var png = new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A };
-			Func<string, string, JObject> write = (encoding, mimeType) => Call(new
+			var base64 = Convert.ToBase64String(png);
+			Func<string, string, string, JObject> write = (image, encoding, mimeType) => Call(new
 			{
 				method = "writeImageToFile",
 				node = new { _path = Path.Combine(home, "shot.dat") },
-				imageData = new { image = Convert.ToBase64String(png), encoding, mimeType }
+				imageData = new { image, encoding, mimeType }
 			});
 
-			write("base64", "image/png");
+			write(base64, "base64", "image/png");
 			Assert.Equal(png, File.ReadAllBytes(Path.Combine(home, "shot.png")));
-			Assert.Equal("writeImageToFile => Unsupported encoding hex", (string)write("hex", "image/png")["error"]);
-			Assert.Equal("writeImageToFile => Unsupported MIME type image/gif", (string)write("base64", "image/gif")["error"]);
-			Assert.StartsWith("writeImageToFile => ", (string)Call(new { method = "writeImageToFile", node = new { _path = Path.Combine(home, "shot.png") }, imageData = new { image = "%", encoding = "base64", mimeType = "image/png" } })["error"]);
+			Assert.Equal("writeImageToFile => Unsupported encoding hex", (string)write(base64, "hex", "image/png")["error"]);
+			Assert.Equal("writeImageToFile => Unsupported MIME type image/gif", (string)write(base64, "base64", "image/gif")["error"]);
+			Assert.StartsWith("writeImageToFile => ", (string)write("%", "base64", "image/png")["error"]);
 		}
 	}
 }
